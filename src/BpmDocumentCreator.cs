@@ -307,6 +307,7 @@ public class BpmDocumentCreator
         poaEntity.SetDefColumnValues();
         poaEntity.SetColumnValue("Id", powerOfAttorney.Id);
         poaEntity.SetColumnValue("Name", poaId);
+        poaEntity.SetColumnValue("PowerOfAttorneyId", poaId);
         poaEntity.SetColumnValue("IsCanUse", false);
         poaEntity.SetColumnValue("IsVerified", true);
 
