@@ -367,18 +367,16 @@ namespace Diadoc.Api
 			{
 				Box box = FindMyBox(state, token, patchToPost.BoxId);
 				Message message = FindMessage(state, box, patchToPost.MessageId);
-				var patch = new MessagePatch { MessageId = message.MessageId };
+				int storedCount = message.Entities.Count;
 				foreach (DocumentSignature signature in patchToPost.Signatures)
 				{
 					if (!IsDocument(FindEntity(message, signature.ParentEntityId)))
 					{
 						throw new HttpClientException($"No document {signature.ParentEntityId}");
 					}
-					int count = message.Entities.Count;
 					AddSignature(message, signature.ParentEntityId, signature.Signature, signature.PowerOfAttorney, box.BoxId);
-					patch.Entities.AddRange(message.Entities.Skip(count));
 				}
-				return patch;
+				return new MessagePatch { MessageId = message.MessageId, Entities = message.Entities.Skip(storedCount).ToList() };
 			}, true);
 		}
 
