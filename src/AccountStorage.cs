@@ -42,10 +42,9 @@ internal class AccountStorage
             {
                 if (dataReader.Read())
                 {
-                    // GetString throws on a NULL column, so an account without INN or KPP fails
-                    // here.
-                    result.Inn = dataReader.GetString(0);
-                    result.Kpp = dataReader.GetString(1);
+                    // A NULL INN or KPP leaves the property null.
+                    result.Inn = dataReader.IsDBNull(0) ? null : dataReader.GetString(0);
+                    result.Kpp = dataReader.IsDBNull(1) ? null : dataReader.GetString(1);
                 }
             }
         }
@@ -117,15 +116,17 @@ internal class AccountStorage
 
     /// <summary>
     /// Matches on INN and KPP together, so the same INN with another KPP makes a new account. A
-    /// null KPP compares as SQL NULL and never matches, so a new account is created on each import.
+    /// null KPP matches an account whose KPP is NULL.
     /// </summary>
     public Guid GetAccountByInnKpp(DocumentInfo document)
     {
         Select select = (Select)new Select(_userConnection)
             .From("Account")
             .Column("Id")
-            .Where("INN").IsEqual(Column.Parameter(document.Account.Inn))
-            .And("KPP").IsEqual(Column.Parameter(document.Account.Kpp));
+            .Where("INN").IsEqual(Column.Parameter(document.Account.Inn));
+        // Equality with NULL never holds, so a null KPP is matched by IS NULL.
+        select = (Select)(document.Account.Kpp == null ? select.And("KPP").IsNull()
+            : select.And("KPP").IsEqual(Column.Parameter(document.Account.Kpp)));
         // ExecuteScalar gives Guid.Empty when no row matches; with duplicates the first returned
         // row wins.
         Guid accountId = select.ExecuteScalar<Guid>();

@@ -160,14 +160,14 @@ public class BpmDocumentCreator
     {
         EntitySchema document1 = _userConnection.EntitySchemaManager.GetInstanceByName("Document");
         Entity documentEntity = document1.CreateEntity(_userConnection);
-        documentEntity.SetColumnValue("TypeId", document.BPMStudioTypeValueId);
-        documentEntity.SetColumnValue("OwnerId", _diadocSettings.OwnerId);
-        documentEntity.SetColumnValue("LastMessageId", document.MessageId);
 
         documentEntity.UseAdminRights = false;
         documentEntity.SetDefColumnValues();
         // Id is set after SetDefColumnValues so the default does not replace it.
         documentEntity.SetColumnValue("Id", document.Id);
+        documentEntity.SetColumnValue("TypeId", document.BPMStudioTypeValueId);
+        documentEntity.SetColumnValue("OwnerId", _diadocSettings.OwnerId);
+        documentEntity.SetColumnValue("LastMessageId", document.MessageId);
         documentEntity.SetColumnValue("Number", document.Number);
         documentEntity.SetColumnValue("IsSpecialDocument", document.IsSpecialDocument);
         documentEntity.SetColumnValue("IsDoubleTitleDocument", document.IsDoubleTitleDocument);

@@ -286,8 +286,8 @@ namespace Talneren.Diadoc
                     SignedContent = new SignedContent
                     {
                         Content = documentInfo.File.Content,
-                        Signature = documentInfo.File.Signs == null ? null : documentInfo.File.Signs.FirstOrDefault().Data,
-                        PowerOfAttorney = documentInfo.File.Signs.FirstOrDefault().PowerOfAttorney == null ? null :
+                        Signature = documentInfo.File.Signs == null ? null : documentInfo.File.Signs.FirstOrDefault()?.Data,
+                        PowerOfAttorney = documentInfo.File.Signs?.FirstOrDefault()?.PowerOfAttorney == null ? null :
                         new PowerOfAttorneyToPost()
                         {
                             Content = new global::Diadoc.Api.Proto.PowersOfAttorney.PowerOfAttorneySignedContent

@@ -53,7 +53,7 @@ namespace Talneren.Diadoc
 
 		/// <summary>
 		/// Takes the file marked as main for the document that also has the Constants.FileType
-		/// type. With no such file, ExecuteFileSelect returns null and the next line throws.
+		/// type. With no such file, File and OriginalFile stay null.
 		/// </summary>
 		public void FillFilePart(DocumentInfo documentInfo, Guid documentId)
 		{
@@ -69,6 +69,7 @@ namespace Talneren.Diadoc
 				.And("DocumentFile", "TypeId").IsEqual(Column.Parameter(Constants.FileType)) as Select;
 
 			documentInfo.File = ExecuteFileSelect(select);
+			if (documentInfo.File == null) return;
 			// A file kept in external storage has its content read through the loader, which
 			// replaces what was read from the Data column.
 			if (documentInfo.File.FileStorageId != Guid.Empty)
@@ -136,12 +137,14 @@ namespace Talneren.Diadoc
 
 		/// <summary>
 		/// Special documents take their signatures from the original file and others from the main
-		/// file. Signs stays null when there are no unexported signatures.
+		/// file. Signs stays null when there are no unexported signatures, and there are none to read
+		/// when the file that holds them is missing.
 		/// </summary>
 		public DocumentInfo GetDocumentWithSigns(Guid documentId)
 		{
 			var signStorage = new SignStorage(_userConnection);
 			var docInfo = GetDocument(documentId);
+			if (docInfo.File == null || (docInfo.IsSpecialDocument && docInfo.OriginalFile == null)) return docInfo;
 			if(docInfo.IsSpecialDocument)
 			{
 				var signs = signStorage.GetSignForFile(docInfo.OriginalFile.Id, documentId);
@@ -170,7 +173,7 @@ namespace Talneren.Diadoc
 				{
 					if (reader.Read())
 					{
-						return new InnKppName { Inn = reader.GetString(0), Kpp = reader.GetString(1) };
+						return new InnKppName { Inn = reader.IsDBNull(0) ? null : reader.GetString(0), Kpp = reader.IsDBNull(1) ? null : reader.GetString(1) };
 					}
 				}
 			}
@@ -179,7 +182,7 @@ namespace Talneren.Diadoc
 
 		/// <summary>
 		/// Lists documents already linked to Diadoc for our company. Runs one extra account query
-		/// for each document read, while the outer reader is still open.
+		/// for each document read that has an account, while the outer reader is still open.
 		/// </summary>
 		public List<DocumentInfo> GetDiadocDocuments(Guid ourCompanyId)
 		{
@@ -204,7 +207,7 @@ namespace Talneren.Diadoc
 							SignedInDiadoc = reader.GetBoolean(2),
 							OwnerId = reader.GetGuid(3),
 							Number = reader.GetString(4),
-							Account = FillInnKppFields(reader.GetGuid(5))
+							Account = reader.IsDBNull(5) ? null : FillInnKppFields(reader.GetGuid(5))
 						};
 						result.Add(result1);
 					}

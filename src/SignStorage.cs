@@ -41,10 +41,11 @@ namespace Talneren.Diadoc
 						reader.GetBytes(0, 0, dataArray, 0, dataSize);
 
 						// Calling GetBytes with a null buffer returns the total length of the
-						// signature. It is called first so the array can be sized to fit.
-						long sizeEncoded = reader.GetBytes(2, 0, null, 0, 0);
+						// signature. It is called first so the array can be sized to fit; a file
+						// with no signature row gives an empty signature.
+						long sizeEncoded = reader.IsDBNull(2) ? 0 : reader.GetBytes(2, 0, null, 0, 0);
 						byte[] dataArrayEncoded = new byte[sizeEncoded];
-						reader.GetBytes(2, 0, dataArrayEncoded, 0, (int)sizeEncoded);
+						if (sizeEncoded > 0) reader.GetBytes(2, 0, dataArrayEncoded, 0, (int)sizeEncoded);
 						sign.PowerOfAttorney = new PowerOfAttorney() { Data = dataArray, Signature = dataArrayEncoded };
 					}
 				}

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -60,6 +61,23 @@ namespace Talneren.Diadoc.Tests
 
 			Assert.Equal(new object[] { false, false }, documents[scanId][2..4]);
 			Assert.Equal(new object[] { "scan.pdf", Bytes("%PDF"), Bytes("sig-scan") }, SignedFiles(documents[scanId][1]).Single()[1..4]);
+		}
+
+		[Fact]
+		public void Import_FindsTheAccountOfACounterpartyWithoutKpp_AndSendSendsToIt()
+		{
+			File.WriteAllText(StatePath, File.ReadAllText(StatePath).Replace($"\"Kpp\":\"{KppB}\"", "\"Kpp\":null"));
+			Settings(SettingsA, CompanyA, "alpha", "pa");
+			string first = NewId(), second = NewId();
+			AddMessage(BoxB, BoxA, Document(first, "Invoice", "INV-1", "1.xml", Bytes("1")), Signature(first, "s1"));
+			AddMessage(BoxB, BoxA, Document(second, "Invoice", "INV-2", "2.xml", Bytes("2")), Signature(second, "s2"));
+
+			Service.Import();
+
+			Guid account = Scalar<Guid>("SELECT \"Id\" FROM \"Account\" WHERE \"INN\" = @p0 AND \"KPP\" IS NULL", InnB);
+			Assert.Equal(new[] { account, account }, Rows("SELECT \"AccountId\" FROM \"Document\"").Select(r => (Guid)r[0]));
+			SendDocumentResult result = Service.SendDocument(CrmDocument(CompanyA, account, "a.pdf", Bytes("a")), account, true, CompanyA);
+			Assert.True(result.Success, result.Message);
 		}
 
 		[Fact]

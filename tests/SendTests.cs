@@ -24,6 +24,7 @@ namespace Talneren.Diadoc.Tests
 		public void Send_PostsANewDocumentWritesItsIdsBack_AndTheCounterpartyImportsIt()
 		{
 			Guid document = CrmDocument(CompanyA, _accountB, "contract.pdf", Bytes("contract"));
+			Exec("UPDATE \"Document\" SET \"AccountId\" = NULL");
 
 			SendDocumentResult result = Service.SendDocument(document, _accountB, true, CompanyA);
 
@@ -80,6 +81,20 @@ namespace Talneren.Diadoc.Tests
 		}
 
 		[Fact]
+		public void Send_WithAPowerOfAttorneyWhoseFileHasNoSignature()
+		{
+			Guid document = CrmDocument(CompanyA, _accountB, "a.pdf", Bytes("a")), powerOfAttorney = Guid.NewGuid();
+			Insert("ValmevioPowerOfAttorney", new { Id = powerOfAttorney, Name = "A-1" });
+			Insert("ValmevioPowerOfAttorneyFile", new { Id = Guid.NewGuid(), ValmevioPowerOfAttorneyId = powerOfAttorney, Data = Bytes("poa-a"), Size = 5 });
+			Exec("UPDATE \"ValmevioFileSignature\" SET \"PowerOfAttorneyId\" = @p0", powerOfAttorney);
+
+			SendDocumentResult result = Service.SendDocument(document, _accountB, true, CompanyA);
+
+			Assert.True(result.Success, result.Message);
+			Assert.Contains(Convert.ToBase64String(Bytes("poa-a")), File.ReadAllText(StatePath));
+		}
+
+		[Fact]
 		public void Send_ReturnsTheErrorCodeOfEachFailedCheck()
 		{
 			Guid document = CrmDocument(CompanyA, _accountB, "a.pdf", Bytes("a"));
@@ -94,6 +109,8 @@ namespace Talneren.Diadoc.Tests
 			Expect(Error.EmptyInn, SetSettings + "; UPDATE \"Account\" SET \"INN\" = @p3", "alpha", "pa", SettingsA, "");
 			Expect(Error.EmptyOrganization, "UPDATE \"Account\" SET \"INN\" = @p0, \"KPP\" = @p1", InnB, "000000000");
 			Expect(Error.SignsNotFound, "UPDATE \"Account\" SET \"KPP\" = @p0; UPDATE \"ValmevioFileSignature\" SET \"IsExported\" = true", KppB);
+			Expect(Error.FileNotFound, "UPDATE \"Document\" SET \"IsSpecialDocument\" = true");
+			Expect(Error.FileNotFound, "UPDATE \"Document\" SET \"IsSpecialDocument\" = false; DELETE FROM \"ValmevioEntityMainFile\"");
 			Assert.Equal(Error.ErrorInDiadocApi, Service.SendDocument(document, _accountB, true, Guid.NewGuid()).ErrorCode);
 		}
 	}

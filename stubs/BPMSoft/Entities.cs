@@ -92,10 +92,13 @@ namespace BPMSoft.Core.Entities
 		public bool UseAdminRights { get; set; }
 
 		/// <summary>
-		/// Gives the entity a new Id, the one default value that this stand-in keeps.
+		/// Gives every column its default, in place of any value set before: a new Id, and the
+		/// database's default for the others.
 		/// </summary>
 		public void SetDefColumnValues()
 		{
+			_values.Clear();
+			_changedColumns.Clear();
 			SetColumnValue("Id", Guid.NewGuid());
 		}
 
